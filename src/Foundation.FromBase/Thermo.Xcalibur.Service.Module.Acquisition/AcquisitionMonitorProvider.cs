@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 using Thermo.Xcalibur.Common.Models;
-using Thermo.Xcalibur.Common.Models.DeviceSystem;
 using Thermo.Xcalibur.Common.Models.DeviceSystem.Constants;
 using Thermo.Xcalibur.Common.Models.DeviceSystem.Events;
 using Thermo.Xcalibur.Common.Models.SequenceData;
@@ -182,6 +181,9 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     break;
                 case ServiceStateEvent.Abort:
                     args.State = AcquisitionServiceState.Abort;
+                    break;
+                case ServiceStateEvent.Shutdown:
+                    args.State = AcquisitionServiceState.Shutdown;
                     break;
             }
 

@@ -11,7 +11,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
     /// <summary>
     /// Capabilities Manager
     /// </summary>
-    public class CapabilitiesManager
+    public static class CapabilitiesManager
     {
         /// <summary>
         /// Index of the sample user text column holding the capability data
@@ -36,7 +36,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// </summary>
         /// <param name="acqSample">The acqisition sample.</param>
         /// <param name="dataList">The capability data list.</param>
-        public static void SetSampleExtensionInfo(AcquisitionSample acqSample, BaseCapabilityData[] dataList)
+        public static void SetSampleExtensionInfo(this AcquisitionSample acqSample, params BaseCapabilityData[] dataList)
         {
             acqSample.UserText[CapabilityDataIndex] = dataList.GetNewSampleExtensionInfoJson();
         }
@@ -56,7 +56,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// </summary>
         /// <param name="sample">The sample</param>
         /// <param name="data">The data to add.</param>
-        public static void AddCapabilityData(Sample sample, ReInjectData data)
+        public static void AddCapabilityData(this Sample sample, ReInjectData data)
         {
             var sampleExtensionInfo = sample.UserText[CapabilityDataIndex].Deserialize<SampleExtensionInfo>();
             sampleExtensionInfo.AddCapabilityData(data);

@@ -409,7 +409,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                         break;
 
                     default:
-                        acqInjection = new AcquisitionSample(inj.ConvertSample(displayRowNum, isAcquireX: true, isFinal: false));
+                        acqInjection = new AcquisitionSample(inj.ConvertSample(displayRowNum, isReinjected: true, isHiddenInjection: false));
                         break;
                 }
 
@@ -1476,7 +1476,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             Injection lastInjection = null;
             foreach (var injection in injections)
             {
-                acqSampleCollection.Add(new AcquisitionSample(injection.ConvertSample(rowNumber++, isAcquireX: false, isFinal: false)));
+                acqSampleCollection.Add(new AcquisitionSample(injection.ConvertSample(rowNumber++, isReinjected: false, isHiddenInjection: false)));
                 lastInjection = injection;
             }
 
@@ -1499,7 +1499,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
 
             if (settings.IsAcquireXSubmission && lastInjection is object)
             {
-                acqSampleCollection.Add(new AcquisitionSample(lastInjection.ConvertSample(rowNumber + 1, isAcquireX: false, isFinal: true)));
+                acqSampleCollection.Add(new AcquisitionSample(lastInjection.ConvertSample(rowNumber + 1, isReinjected: false, isHiddenInjection: true)));
             }
 
             var privateMetaData = new OtherSubmitSequenceData

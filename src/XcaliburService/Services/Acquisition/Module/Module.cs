@@ -72,6 +72,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     Console.WriteLine("Running real Acquisition mode");
                     builder.RegisterType<AcquisitionController>()
                         .As<Service.Contracts.Acquisition.IAcquisitionController>()
+                        .As<IStartable>()
                         .SingleInstance();
                     break;
             }

@@ -3,7 +3,6 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
     using System;
     using System.Diagnostics.CodeAnalysis;
 
-    using Common.Models.DeviceSystem;
     using Common.Models.DeviceSystem.Models;
 
     using ThermoFisher.Foundation.Acquisition;

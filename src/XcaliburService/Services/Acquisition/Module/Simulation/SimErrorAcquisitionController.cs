@@ -12,7 +12,6 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
 
     using Autofac;
 
-    using Common.Models.AcqService.Constants;
     using Common.Models;
     using Common.Models.DeviceSystem.Constants;
     using Common.Models.DeviceSystem.Models;
@@ -169,7 +168,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
             return true;
         }
 
-        public bool InsertInjectionAtReferenceInjection(string jobId, IExperiment experiment, IList<(Guid injectionId, string name)> injectionsToBeInserted, Guid referenceInjectionId, out string error)
+        public bool InsertInjectionAtReferenceInjection(string jobId, IExperiment experiment, IList<(Guid, string)> injectionsToBeInserted, Guid referenceInjectionId, out string error)
         {
             error = string.Empty;
             return true;
@@ -255,7 +254,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
 
         public bool IsMsSimulatorConfigured() => false;
 
-        public void AddGroupInfoMapping(string id, (string deviceName, IExperiment experiment) groupInfo)
+        public void AddGroupInfoMapping(string id, (string, IExperiment) groupInfo)
         {
         }
 

@@ -143,7 +143,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
             return true;
         }
 
-        public bool InsertInjectionAtReferenceInjection(string jobId, IExperiment experiment, System.Collections.Generic.IList<(System.Guid injectionId, string rawFileName)> injectionsToBeInserted, Guid referenceInjectionId, out string error)
+        public bool InsertInjectionAtReferenceInjection(string jobId, IExperiment experiment, System.Collections.Generic.IList<(System.Guid, string)> injectionsToBeInserted, Guid referenceInjectionId, out string error)
         {
             error = string.Empty;
             return true;
@@ -248,7 +248,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
             return false;
         }
 
-        public void AddGroupInfoMapping(string id, (string Id, IExperiment Experiment) groupInfo)
+        public void AddGroupInfoMapping(string id, (string, IExperiment) groupInfo)
         {
             
         }
