@@ -339,6 +339,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
 
                 switch (submitExperimentType)
                 {
+                    case SubmitExperimentType.Standard:
                     case SubmitExperimentType.Gateshead:
                         return SubmitGatesheadSequence(jobId, experiment, out error);
 
