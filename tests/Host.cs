@@ -19,6 +19,8 @@ using ThermoFisher.Foundation.Acquisition;
 using ThermoFisher.Foundation.Configuration;
 using ThermoFisher.Foundation.Data;
 using TNGVIExtDataContracts;
+using Newtonsoft.Json;
+using Thermo.Xcalibur.Common.Models.Experiment.Capabilities;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -139,6 +141,16 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
         public BracketType Bracket { get; set; }
 
         /// <summary>
+        /// Sets the capability information of user label 19.
+        /// </summary>
+        public Experiment WithCapability(CapabilityTypes type, BaseCapabilityInfo capability)
+        {
+            UserLabel[19] = JsonConvert.SerializeObject(new SequenceExtensionInfo { Capabilities = { [type] = capability } }, CapabilitiesManager.TypeNameSettings);
+            Settings.IsAcquireXSubmission = type == CapabilityTypes.AcquireX;
+            return this;
+        }
+
+        /// <summary>
         /// An experiment of injections with the given instrument methods.
         /// </summary>
         public static Experiment With(params string[] methods) => new Experiment
@@ -160,6 +172,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
     internal sealed class ModuleContainer : IDisposable
     {
         private readonly IContainer _container;
+        private readonly ConcurrentDictionary<string, Action<AcqEventArgs>> _actions = new ConcurrentDictionary<string, Action<AcqEventArgs>>();
 
         private ModuleContainer(Host host)
         {
@@ -170,7 +183,15 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             _container = builder.Build();
             Host = host;
             Controller = _container.Resolve<IAcquisitionController>();
-            Controller.EventStream.Subscribe(Events);
+            Controller.EventStream.Subscribe(e =>
+            {
+                if (_actions.TryGetValue(e.EventName, out var action))
+                {
+                    action(e);
+                }
+
+                Events.Add(e);
+            });
             _container.Resolve<ISubjectWrapper<SequenceDataEventArgsBase>>().Subscribe(SequenceData);
             _container.Resolve<ISubjectWrapper<DeviceSystemEventArgsBase>>().Subscribe(SystemMonitor);
         }
@@ -188,6 +209,22 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
         public T Resolve<T>() => _container.Resolve<T>();
 
         /// <summary>
+        /// Acts on an event of the controller's stream on the thread that raises it, before it is recorded, as the
+        /// experiment module does.
+        /// </summary>
+        public void On(string eventName, Action<AcqEventArgs> action) => _actions[eventName] = action;
+
+        /// <summary>
+        /// Submits an experiment under a new job id and returns the job id.
+        /// </summary>
+        public string Submit(IExperiment experiment)
+        {
+            var jobId = Guid.NewGuid().ToString();
+            Assert.True(Controller.Submit(jobId, experiment, out var error), error);
+            return jobId;
+        }
+
+        /// <summary>
         /// Starts the Foundation stand-in with an instrument and two devices.
         /// </summary>
         public static void StartService(params string[] deviceNames)
@@ -202,7 +239,14 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
         /// <summary>
         /// Waits for an event of the controller's event stream.
         /// </summary>
-        public AcqEventArgs WaitFor(string eventName, int timeoutSeconds = 20) => Events.WaitFor<AcqEventArgs>(e => e.EventName == eventName, timeoutSeconds);
+        public AcqEventArgs WaitFor(string eventName, string jobId = null, int timeoutSeconds = 20) =>
+            Events.WaitFor<AcqEventArgs>(e => e.EventName == eventName && (jobId is null || e.JobId == jobId), timeoutSeconds);
+
+        /// <summary>
+        /// Waits until the experiment run monitor hears of a run state of a sequence.
+        /// </summary>
+        public ExperimentAcqRunStateChangedEventArgs WaitForRunState(AcqusitionRunState state, string jobId) =>
+            Host.RunMonitor.WaitFor<ExperimentAcqRunStateChangedEventArgs>(e => e.AcqRunState == state && e.SequenceId == new Guid(jobId));
 
         public void Dispose()
         {

@@ -49,7 +49,7 @@ namespace Thermo.Xcalibur.Common.Models.Experiment
     {
         public Guid Id { get; set; } = Guid.NewGuid();
 
-        public Guid AcqSampleId { get; set; }
+        public Guid AcqSampleId { get; set; } = Guid.NewGuid();
 
         public string SampleId { get; set; }
 
