@@ -215,11 +215,11 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
         public void On(string eventName, Action<AcqEventArgs> action) => _actions[eventName] = action;
 
         /// <summary>
-        /// Submits an experiment under a new job id and returns the job id.
+        /// Submits an experiment under its job id, a new one by default, and returns the job id.
         /// </summary>
-        public string Submit(IExperiment experiment)
+        public string Submit(IExperiment experiment, string jobId = null)
         {
-            var jobId = Guid.NewGuid().ToString();
+            jobId ??= Guid.NewGuid().ToString();
             Assert.True(Controller.Submit(jobId, experiment, out var error), error);
             return jobId;
         }
