@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Autofac;
 using Microsoft.Extensions.Logging.Abstractions;
 using Thermo.Xcalibur.Service.Contracts;
@@ -35,6 +36,22 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             _container = builder.Build();
             return Controller.GetType().Name;
         }
+
+        /// <summary>
+        /// Submits an experiment of two injections and returns the events of the stream through the last one named,
+        /// each with the index of its injection where it names one.
+        /// </summary>
+        public string[] Play(string lastEvent, int timeoutSeconds)
+        {
+            var experiment = Experiment.With("m1", "m2");
+            var events = new Recorder<Common.Models.Experiment.AcqEventArgs>();
+            Controller.EventStream.Subscribe(events);
+            Assert.True(Controller.Submit(Guid.NewGuid().ToString(), experiment, out _));
+            events.WaitFor<Common.Models.Experiment.AcqEventArgs>(e => e.EventName == lastEvent, timeoutSeconds);
+            return events.Items.Select(e => e.EventArgs is Common.Models.Experiment.AcqInjectionEventArgs injection
+                ? $"{e.EventName}:{experiment.Injections.IndexOf(experiment.Injections.First(i => i.Id == injection.InjectionId))}"
+                : e.EventName).ToArray();
+        }
     }
 
     public class ModuleTests
@@ -51,6 +68,23 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
 
             Assert.Equal("SimHappyAcquisitionController", SimulationDomain.Create("SimHappy").BuildContainer());
             Assert.Equal("SimErrorAcquisitionController", SimulationDomain.Create("SimError").BuildContainer());
+        }
+
+        [Fact]
+        public void SimHappy_PlaysTheSubmittedExperiment()
+        {
+            var simulation = SimulationDomain.Create("SimHappy");
+            simulation.BuildContainer();
+            var expected = new[] { "SequenceStart", "SampleAcquire", "SampleComplete", "SampleAcquire", "SampleComplete", "SequenceComplete" };
+            Assert.Equal(expected, simulation.Play("SequenceComplete", 30));
+        }
+
+        [Fact]
+        public void SimError_ReportsASampleErrorForTheFirstInjection()
+        {
+            var simulation = SimulationDomain.Create("SimError");
+            simulation.BuildContainer();
+            Assert.Equal(new[] { "SequenceStart", "SampleAcquire", "SampleError:0" }, simulation.Play("SampleError", 40));
         }
     }
 }
