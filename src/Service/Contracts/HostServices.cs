@@ -12,6 +12,10 @@ namespace Thermo.Xcalibur.Service.Contracts
     /// </summary>
     public interface IGlobalLogger
     {
+        /// <summary>
+        /// Gets the service's logger.
+        /// </summary>
+        /// <returns>The logger.</returns>
         ILogger GetLogger();
     }
 
@@ -20,6 +24,10 @@ namespace Thermo.Xcalibur.Service.Contracts
     /// </summary>
     public interface IExperimentRunMonitor
     {
+        /// <summary>
+        /// Raises an acquisition event of an experiment.
+        /// </summary>
+        /// <param name="experimentEvent">The event.</param>
         void RaiseEvent(ExperimentEventArgsBase experimentEvent);
     }
 
@@ -29,12 +37,30 @@ namespace Thermo.Xcalibur.Service.Contracts
     /// </summary>
     public interface IDetectorDataInfo
     {
+        /// <summary>
+        /// Subscribes to AcquireX's card location requests for method validation.
+        /// </summary>
+        /// <param name="handler">Receives the request and the time it was sent.</param>
         void SubscribeGhCardLocationForMethodValidationRequest(Action<object, DateTime> handler);
 
+        /// <summary>
+        /// Subscribes to AcquireX's current card requests.
+        /// </summary>
+        /// <param name="handler">Receives the request and the time it was sent.</param>
         void SubscribeGhCurrentCardRequest(Action<object, DateTime> handler);
 
+        /// <summary>
+        /// Answers a card location request for method validation.
+        /// </summary>
+        /// <param name="response">The response.</param>
+        /// <param name="recipients">The recipients.</param>
         void RaiseGhCardLocationForMethodValidationResponse(GHCardLocationForMethodValidationResponse response, List<RecipientType> recipients);
 
+        /// <summary>
+        /// Answers a current card request.
+        /// </summary>
+        /// <param name="response">The response.</param>
+        /// <param name="recipients">The recipients.</param>
         void RaiseGhCurrentCardResponse(GHCurrentCardResponse response, List<RecipientType> recipients);
 
         /// <summary>

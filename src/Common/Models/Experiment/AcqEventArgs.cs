@@ -7,6 +7,9 @@ namespace Thermo.Xcalibur.Common.Models.Experiment
     /// </summary>
     public class AcqEventArgs : EventArgs
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="AcqEventArgs"/> class.
+        /// </summary>
         public AcqEventArgs(string jobId, string eventName, EventArgs eventArgs)
         {
             JobId = jobId;
@@ -14,6 +17,9 @@ namespace Thermo.Xcalibur.Common.Models.Experiment
             EventArgs = eventArgs;
         }
 
+        /// <summary>
+        /// Gets the job identifier.
+        /// </summary>
         public string JobId { get; }
 
         /// <summary>
@@ -32,6 +38,9 @@ namespace Thermo.Xcalibur.Common.Models.Experiment
     /// </summary>
     public class AcqInjectionEventArgs : AcqEventArgs
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="AcqInjectionEventArgs"/> class.
+        /// </summary>
         public AcqInjectionEventArgs(Guid sequenceId, Guid injectionId, string jobId, string eventName, EventArgs eventArgs)
             : base(jobId, eventName, eventArgs)
         {
@@ -39,10 +48,19 @@ namespace Thermo.Xcalibur.Common.Models.Experiment
             InjectionId = injectionId;
         }
 
+        /// <summary>
+        /// Gets the sequence identifier.
+        /// </summary>
         public Guid SequenceId { get; }
 
+        /// <summary>
+        /// Gets the injection identifier.
+        /// </summary>
         public Guid InjectionId { get; }
 
+        /// <summary>
+        /// Gets or sets the error message.
+        /// </summary>
         public string ErrorMessage { get; set; }
     }
 }

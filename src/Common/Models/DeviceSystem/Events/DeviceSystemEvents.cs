@@ -17,6 +17,9 @@ namespace Thermo.Xcalibur.Common.Models.DeviceSystem.Events
     /// </summary>
     public class DeviceStatusChangedEventArgs : DeviceSystemEventArgsBase
     {
+        /// <summary>
+        /// Gets or sets the device status.
+        /// </summary>
         public DeviceDetailStatus DeviceStatus { get; set; }
     }
 
@@ -25,6 +28,9 @@ namespace Thermo.Xcalibur.Common.Models.DeviceSystem.Events
     /// </summary>
     public class AcquisitionServiceStateChangedEventArgs : DeviceSystemEventArgsBase
     {
+        /// <summary>
+        /// Gets or sets the state.
+        /// </summary>
         public AcquisitionServiceState State { get; set; }
     }
 
@@ -33,6 +39,9 @@ namespace Thermo.Xcalibur.Common.Models.DeviceSystem.Events
     /// </summary>
     public class AcquisitionStateChangedEventArgs : DeviceSystemEventArgsBase
     {
+        /// <summary>
+        /// Gets or sets the status.
+        /// </summary>
         public StatusStruct Status { get; set; }
     }
 }

@@ -14,8 +14,14 @@ namespace Thermo.Xcalibur.Common.Models.DeviceSystem.Models
         /// </summary>
         public object AcqDeviceStatus { get; set; }
 
+        /// <summary>
+        /// Gets or sets the name.
+        /// </summary>
         public string Name { get; set; }
 
+        /// <summary>
+        /// Gets or sets the description.
+        /// </summary>
         public string Description { get; set; }
 
         /// <summary>
@@ -23,10 +29,19 @@ namespace Thermo.Xcalibur.Common.Models.DeviceSystem.Models
         /// </summary>
         public string Status { get; set; }
 
+        /// <summary>
+        /// Gets or sets the device status.
+        /// </summary>
         public DeviceStatus DeviceStatus { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the device is an autosampler.
+        /// </summary>
         public bool IsAutosampler { get; set; }
 
+        /// <summary>
+        /// Gets or sets the device type.
+        /// </summary>
         public DeviceType DeviceType { get; set; }
     }
 
@@ -35,10 +50,19 @@ namespace Thermo.Xcalibur.Common.Models.DeviceSystem.Models
     /// </summary>
     public class InstrumentModelInfo
     {
+        /// <summary>
+        /// Gets or sets the name.
+        /// </summary>
         public string Name { get; set; }
 
+        /// <summary>
+        /// Gets or sets the description.
+        /// </summary>
         public string Description { get; set; }
 
+        /// <summary>
+        /// Gets or sets the devices.
+        /// </summary>
         public DeviceDetailStatus[] Devices { get; set; }
     }
 
@@ -47,12 +71,27 @@ namespace Thermo.Xcalibur.Common.Models.DeviceSystem.Models
     /// </summary>
     public class SystemInfo
     {
+        /// <summary>
+        /// Gets the server name.
+        /// </summary>
         public string ServerName { get; private set; } = string.Empty;
 
+        /// <summary>
+        /// Gets the default instrument name.
+        /// </summary>
         public string DefaultInstrumentName { get; private set; } = string.Empty;
 
+        /// <summary>
+        /// Gets the instruments.
+        /// </summary>
         public List<InstrumentModelInfo> Instruments { get; private set; } = new List<InstrumentModelInfo>();
 
+        /// <summary>
+        /// Sets the server and its instruments.
+        /// </summary>
+        /// <param name="serverName">The server name.</param>
+        /// <param name="defaultInstrumentName">The default instrument name.</param>
+        /// <param name="instruments">The instruments.</param>
         public void Initialize(string serverName, string defaultInstrumentName, List<InstrumentModelInfo> instruments)
         {
             ServerName = serverName;

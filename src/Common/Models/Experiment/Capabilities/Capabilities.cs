@@ -45,8 +45,14 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Capabilities
             Enabled,
         }
 
+        /// <summary>
+        /// Gets or sets the run mode.
+        /// </summary>
         public GhRunMode RunMode { get; set; }
 
+        /// <summary>
+        /// Gets or sets the fail over mode.
+        /// </summary>
         public GhFailOverMode FailOverMode { get; set; }
     }
 
@@ -55,6 +61,9 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Capabilities
     /// </summary>
     public class SequenceExtensionInfo
     {
+        /// <summary>
+        /// Gets or sets the capabilities.
+        /// </summary>
         public Dictionary<CapabilityTypes, BaseCapabilityInfo> Capabilities { get; set; } = new Dictionary<CapabilityTypes, BaseCapabilityInfo>();
     }
 
@@ -63,6 +72,9 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Capabilities
     /// </summary>
     public class SampleExtensionInfo
     {
+        /// <summary>
+        /// Gets or sets the capability data.
+        /// </summary>
         public List<BaseCapabilityData> CapabilityData { get; set; } = new List<BaseCapabilityData>();
 
         /// <summary>

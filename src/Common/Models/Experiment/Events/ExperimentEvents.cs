@@ -10,11 +10,17 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public abstract class ExperimentEventArgsBase : EventArgs
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ExperimentEventArgsBase"/> class.
+        /// </summary>
         protected ExperimentEventArgsBase(string jobId)
         {
             JobId = jobId;
         }
 
+        /// <summary>
+        /// Gets the job identifier.
+        /// </summary>
         public string JobId { get; }
     }
 
@@ -23,22 +29,43 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public class ExperimentAcqRunEventNotifyEventArgs : ExperimentEventArgsBase
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ExperimentAcqRunEventNotifyEventArgs"/> class.
+        /// </summary>
         public ExperimentAcqRunEventNotifyEventArgs(string jobId, AcquisitionRunEvent acqRunEvent)
             : base(jobId)
         {
             AcqRunEvent = acqRunEvent;
         }
 
+        /// <summary>
+        /// Gets or sets the acquisition run event.
+        /// </summary>
         public AcquisitionRunEvent AcqRunEvent { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the event is an error.
+        /// </summary>
         public bool IsError { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sequence identifier.
+        /// </summary>
         public Guid SequenceId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sample identifier.
+        /// </summary>
         public Guid SampleId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the instrument message string.
+        /// </summary>
         public string InstrumentMessageString { get; set; }
 
+        /// <summary>
+        /// Gets or sets the device message.
+        /// </summary>
         public DeviceMessage DeviceMessage { get; set; }
 
         /// <summary>
@@ -61,6 +88,9 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public class DeviceMessage
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DeviceMessage"/> class.
+        /// </summary>
         public DeviceMessage(bool isInstrumentError, int errorCode, string message, int flags, int sequenceNumber, DateTime messageTime)
         {
             IsInstrumentError = isInstrumentError;
@@ -71,16 +101,34 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
             MessageTime = messageTime;
         }
 
+        /// <summary>
+        /// Gets a value indicating whether the message reports an instrument error.
+        /// </summary>
         public bool IsInstrumentError { get; }
 
+        /// <summary>
+        /// Gets the error code.
+        /// </summary>
         public int ErrorCode { get; }
 
+        /// <summary>
+        /// Gets the message.
+        /// </summary>
         public string Message { get; }
 
+        /// <summary>
+        /// Gets the flags.
+        /// </summary>
         public int Flags { get; }
 
+        /// <summary>
+        /// Gets the sequence number.
+        /// </summary>
         public int SequenceNumber { get; }
 
+        /// <summary>
+        /// Gets the message time.
+        /// </summary>
         public DateTime MessageTime { get; }
     }
 
@@ -89,12 +137,18 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public abstract class ExperimentInjectionEventArgsBase : ExperimentEventArgsBase
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ExperimentInjectionEventArgsBase"/> class.
+        /// </summary>
         protected ExperimentInjectionEventArgsBase(string jobId, Guid injectionId)
             : base(jobId)
         {
             InjectionId = injectionId;
         }
 
+        /// <summary>
+        /// Gets the injection identifier.
+        /// </summary>
         public Guid InjectionId { get; }
     }
 
@@ -103,17 +157,32 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public class InjectionAcquireStartEventArgs : ExperimentInjectionEventArgsBase
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="InjectionAcquireStartEventArgs"/> class.
+        /// </summary>
         public InjectionAcquireStartEventArgs(string jobId, Guid injectionId)
             : base(jobId, injectionId)
         {
         }
 
+        /// <summary>
+        /// Gets or sets the acquisition run state.
+        /// </summary>
         public AcqusitionRunState AcqRunState { get; set; }
 
+        /// <summary>
+        /// Gets or sets the text of the run state.
+        /// </summary>
         public string AcqRunStateAlias { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sample identifier.
+        /// </summary>
         public Guid SampleId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sequence identifier.
+        /// </summary>
         public Guid SequenceId { get; set; }
     }
 
@@ -122,6 +191,9 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public class InjectionAcquireEndEventArgs : ExperimentInjectionEventArgsBase
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="InjectionAcquireEndEventArgs"/> class.
+        /// </summary>
         public InjectionAcquireEndEventArgs(string jobId, Guid injectionId)
             : base(jobId, injectionId)
         {
@@ -133,12 +205,18 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public class ExperimentAcqPauseResumeChangedEventArgs : ExperimentEventArgsBase
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ExperimentAcqPauseResumeChangedEventArgs"/> class.
+        /// </summary>
         public ExperimentAcqPauseResumeChangedEventArgs(string jobId, AcquisitionPauseResume pauseResume)
             : base(jobId)
         {
             PauseResume = pauseResume;
         }
 
+        /// <summary>
+        /// Gets whether the acquisition was paused or resumed.
+        /// </summary>
         public AcquisitionPauseResume PauseResume { get; }
     }
 
@@ -147,16 +225,28 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
     /// </summary>
     public class ExperimentAcqRunStateChangedEventArgs : ExperimentEventArgsBase
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ExperimentAcqRunStateChangedEventArgs"/> class.
+        /// </summary>
         public ExperimentAcqRunStateChangedEventArgs(string jobId, AcqusitionRunState acqRunState)
             : base(jobId)
         {
             AcqRunState = acqRunState;
         }
 
+        /// <summary>
+        /// Gets the acquisition run state.
+        /// </summary>
         public AcqusitionRunState AcqRunState { get; }
 
+        /// <summary>
+        /// Gets or sets the sequence identifier.
+        /// </summary>
         public Guid SequenceId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sample identifier.
+        /// </summary>
         public Guid SampleId { get; set; }
 
         /// <summary>
@@ -164,8 +254,14 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Events
         /// </summary>
         public string AcqRunStateAlias { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sequence info.
+        /// </summary>
         public AcquisitionSequenceInfo SequenceInfo { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the queue is paused.
+        /// </summary>
         public bool IsPaused { get; set; }
     }
 }

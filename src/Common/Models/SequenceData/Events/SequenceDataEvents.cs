@@ -25,8 +25,14 @@ namespace Thermo.Xcalibur.Common.Models.SequenceData.Events
     /// </summary>
     public class SampleChangedEventArgs : SequenceDataEventArgsBase
     {
+        /// <summary>
+        /// Gets or sets the sequence identifier.
+        /// </summary>
         public Guid SequenceGuid { get; set; }
 
+        /// <summary>
+        /// Gets or sets the acquisition sequence info.
+        /// </summary>
         public AcquisitionSequenceInfo AcqSequenceInfo { get; set; }
     }
 }

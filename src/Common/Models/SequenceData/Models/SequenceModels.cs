@@ -28,20 +28,44 @@ namespace Thermo.Xcalibur.Common.Models.SequenceData.Models
         /// </summary>
         public Guid Id { get; set; }
 
+        /// <summary>
+        /// Gets or sets the injection identifier.
+        /// </summary>
         public Guid InjectionId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the status.
+        /// </summary>
         public SampleRunStatus Status { get; set; }
 
+        /// <summary>
+        /// Gets or sets the display row number.
+        /// </summary>
         public int DisplayRowNumber { get; set; }
 
+        /// <summary>
+        /// Gets or sets the original raw file name without extension.
+        /// </summary>
         public string OriginalRawFileNameWithoutExtension { get; set; }
 
+        /// <summary>
+        /// Gets or sets the raw file name.
+        /// </summary>
         public string RawFileName { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the sample runs the startup method.
+        /// </summary>
         public bool IsStartUpMethod { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the sample runs the shutdown method.
+        /// </summary>
         public bool IsShutDownMethod { get; set; }
 
+        /// <summary>
+        /// Gets or sets the user text.
+        /// </summary>
         public string[] UserText { get; set; } = Enumerable.Repeat(string.Empty, 20).ToArray();
     }
 
@@ -50,18 +74,39 @@ namespace Thermo.Xcalibur.Common.Models.SequenceData.Models
     /// </summary>
     public class AcquisitionSequenceInfo
     {
+        /// <summary>
+        /// Gets or sets the identifier.
+        /// </summary>
         public Guid Id { get; set; }
 
+        /// <summary>
+        /// Gets or sets the application name.
+        /// </summary>
         public string ApplicationName { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sequence file name.
+        /// </summary>
         public string SequenceFileName { get; set; }
 
+        /// <summary>
+        /// Gets or sets the working sequence file name.
+        /// </summary>
         public string WorkingSequenceFileName { get; set; }
 
+        /// <summary>
+        /// Gets or sets the other sequence data.
+        /// </summary>
         public OtherSubmitSequenceData OtherSequenceData { get; set; }
 
+        /// <summary>
+        /// Gets the experiment user labels.
+        /// </summary>
         public string[] ExperimentUserLabels { get; } = Enumerable.Repeat(string.Empty, 20).ToArray();
 
+        /// <summary>
+        /// Gets the acquisition samples.
+        /// </summary>
         public List<SampleInformationModel> AcquisitionSamples { get; } = new List<SampleInformationModel>();
 
         /// <summary>
@@ -80,27 +125,54 @@ namespace Thermo.Xcalibur.Common.Models.SequenceData.Models
     /// </summary>
     public class OtherSubmitSequenceData
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="OtherSubmitSequenceData"/> class.
+        /// </summary>
         public OtherSubmitSequenceData()
         {
         }
 
+        /// <summary>
+        /// Initializes a new instance of the <see cref="OtherSubmitSequenceData"/> class.
+        /// </summary>
         public OtherSubmitSequenceData(string json)
         {
             Deserialize(json);
         }
 
+        /// <summary>
+        /// Gets or sets the start sequence row number.
+        /// </summary>
         public int StartSequenceRowNumber { get; set; }
 
+        /// <summary>
+        /// Gets or sets the end sequence row number.
+        /// </summary>
         public int EndSequenceRowNumber { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the qualitative processing runs.
+        /// </summary>
         public bool QualitativeProcess { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the quantitative processing runs.
+        /// </summary>
         public bool QuantitativeProcess { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether reports are generated.
+        /// </summary>
         public bool Reports { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the programs run.
+        /// </summary>
         public bool Programs { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the quantitative summary runs.
+        /// </summary>
         public bool QuantitativeSummary { get; set; }
 
         /// <summary>
@@ -108,10 +180,20 @@ namespace Thermo.Xcalibur.Common.Models.SequenceData.Models
         /// </summary>
         public bool IsUsedWorkflow { get; set; }
 
+        /// <summary>
+        /// Gets or sets the experiment job identifier.
+        /// </summary>
         public string ExperimentJobId { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether AcquireX submitted the sequence.
+        /// </summary>
         public bool IsAcquireXSubmission { get; set; }
 
+        /// <summary>
+        /// Serializes this instance.
+        /// </summary>
+        /// <returns>The JSON text.</returns>
         public string Serialize() => JsonConvert.SerializeObject(this);
 
         /// <summary>
@@ -125,14 +207,23 @@ namespace Thermo.Xcalibur.Common.Models.SequenceData.Models
     /// </summary>
     public class RunStateModelInfo
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="RunStateModelInfo"/> class.
+        /// </summary>
         public RunStateModelInfo(string jobId, AcqusitionRunState acqRunState)
         {
             JobId = jobId;
             AcqRunState = acqRunState;
         }
 
+        /// <summary>
+        /// Gets the job identifier.
+        /// </summary>
         public string JobId { get; }
 
+        /// <summary>
+        /// Gets the acquisition run state.
+        /// </summary>
         public AcqusitionRunState AcqRunState { get; }
 
         /// <summary>
@@ -140,12 +231,24 @@ namespace Thermo.Xcalibur.Common.Models.SequenceData.Models
         /// </summary>
         public string AcqRunStateAlias { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sequence identifier.
+        /// </summary>
         public Guid SequenceId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sample identifier.
+        /// </summary>
         public Guid SampleId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the sequence info.
+        /// </summary>
         public AcquisitionSequenceInfo SequenceInfo { get; set; }
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the queue is paused.
+        /// </summary>
         public bool IsPaused { get; set; }
     }
 }

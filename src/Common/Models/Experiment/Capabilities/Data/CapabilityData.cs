@@ -29,10 +29,19 @@ namespace Thermo.Xcalibur.Common.Models.Experiment.Capabilities.Data
         /// </summary>
         public Guid Id { get; set; }
 
+        /// <summary>
+        /// Gets or sets the display row number.
+        /// </summary>
         public int DisplayRowNumber { get; set; }
 
+        /// <summary>
+        /// Gets or sets the original raw file name without extension.
+        /// </summary>
         public string OriginalRawFileNameWithoutExtension { get; set; }
 
+        /// <summary>
+        /// Gets or sets the display label.
+        /// </summary>
         public InjectionDisplayLabel DisplayLabel { get; set; }
     }
 
