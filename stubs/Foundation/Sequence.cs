@@ -135,47 +135,23 @@ namespace ThermoFisher.Foundation.Acquisition
     }
 
     /// <summary>
-    /// A program run before or after the acquisition.
+    /// A program run before or after the acquisition. The stand-in service runs no programs.
     /// </summary>
     public class Program
     {
         public Program(string path, bool isSynchronous)
         {
-            Path = path;
-            IsSynchronous = isSynchronous;
         }
-
-        public string Path { get; }
-
-        public bool IsSynchronous { get; }
     }
 
     /// <summary>
-    /// The 21 CFR Part 11 audit data of a submission.
+    /// The 21 CFR Part 11 audit data of a submission. The stand-in service keeps no audit trail.
     /// </summary>
     public class CfrAuditData
     {
         public CfrAuditData(string logOnName, string fullName, string workstationName, string clientApplicationName, string dataSetName, string comment)
         {
-            LogOnName = logOnName;
-            FullName = fullName;
-            WorkstationName = workstationName;
-            ClientApplicationName = clientApplicationName;
-            DataSetName = dataSetName;
-            Comment = comment;
         }
-
-        public string LogOnName { get; }
-
-        public string FullName { get; }
-
-        public string WorkstationName { get; }
-
-        public string ClientApplicationName { get; }
-
-        public string DataSetName { get; }
-
-        public string Comment { get; }
     }
 
     /// <summary>
@@ -185,26 +161,8 @@ namespace ThermoFisher.Foundation.Acquisition
     {
         public AcquisitionParameters(string userName, bool isDryRun, DeviceOperatingMode operatingMode, string[] devices, int configuration, string trayName, string[] userLabels)
         {
-            UserName = userName;
-            IsDryRun = isDryRun;
-            OperatingMode = operatingMode;
-            Devices = devices;
-            Configuration = configuration;
-            TrayName = trayName;
             UserLabels = userLabels;
         }
-
-        public string UserName { get; }
-
-        public bool IsDryRun { get; }
-
-        public DeviceOperatingMode OperatingMode { get; }
-
-        public string[] Devices { get; }
-
-        public int Configuration { get; }
-
-        public string TrayName { get; }
 
         public string[] UserLabels { get; }
 
@@ -229,14 +187,11 @@ namespace ThermoFisher.Foundation.Acquisition
         public AcquisitionSequence(Guid id, string name, AcquisitionSampleCollection samples, AcquisitionParameters parameters)
         {
             Id = id;
-            Name = name;
             AcquisitionSamples = samples;
             AcquisitionParameters = parameters;
         }
 
         public Guid Id { get; }
-
-        public string Name { get; }
 
         public string ApplicationName { get; set; }
 
@@ -259,7 +214,7 @@ namespace ThermoFisher.Foundation.Acquisition
                 samples.Add(sample.Copy());
             }
 
-            return new AcquisitionSequence(Id, Name, samples, AcquisitionParameters)
+            return new AcquisitionSequence(Id, null, samples, AcquisitionParameters)
             {
                 ApplicationName = ApplicationName,
                 BracketType = BracketType,

@@ -39,7 +39,7 @@ namespace System.ServiceProcess
         {
             lock (Statuses)
             {
-                Status = Statuses.TryGetValue(_name, out var status) ? status : ServiceControllerStatus.Stopped;
+                Status = Read(_name);
             }
         }
 
@@ -50,7 +50,7 @@ namespace System.ServiceProcess
         {
             lock (Statuses)
             {
-                while (!(Statuses.TryGetValue(_name, out var status) ? status : ServiceControllerStatus.Stopped).Equals(desiredStatus))
+                while (Read(_name) != desiredStatus)
                 {
                     Threading.Monitor.Wait(Statuses);
                 }
@@ -62,6 +62,8 @@ namespace System.ServiceProcess
         public void Dispose()
         {
         }
+
+        private static ServiceControllerStatus Read(string name) => Statuses.TryGetValue(name, out var status) ? status : ServiceControllerStatus.Stopped;
 
         /// <summary>
         /// Sets the status of a service, as the service control manager does when it starts or stops it.
