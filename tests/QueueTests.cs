@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Thermo.Xcalibur.Common.Models;
 using Thermo.Xcalibur.Common.Models.Experiment;
@@ -115,17 +116,25 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             module.WaitFor("SampleAcquire", job);
             module.WaitFor("SequenceComplete", job);
 
-            var experiment = Experiment.With("m1", "m2");
+            // A stopped queue starts no further injection until Resume; a user error reports the running injection only.
+            var experiment = Experiment.With("m1", "m2", "m3");
+            var injections = experiment.Injections.Select(i => i.Id).ToArray();
             job = module.Submit(experiment);
             module.WaitForRunState(AcqusitionRunState.AllDevicesReady, job);
             Assert.True(controller.StopRun());
-            Assert.Equal(experiment.Injections[0].Id, ((AcqInjectionEventArgs)module.WaitFor("SampleAbort", job)).InjectionId);
+            Assert.Equal(injections[0], ((AcqInjectionEventArgs)module.WaitFor("SampleAbort", job)).InjectionId);
             Assert.True(controller.IsPaused());
+            Thread.Sleep(500);
+            Assert.DoesNotContain(module.Events.Items, e => e.EventName == "SampleAcquire" && e.JobId == job);
+            Assert.Equal(SampleRunStatus.Pending, controller.GetSequenceDetails(new Guid(job)).AcquisitionSamples[1].Status);
 
             module.On("SampleAcquire", e => controller.RaiseUserError());
             controller.Resume();
-            var sampleError = (AcqInjectionEventArgs)module.WaitFor("SampleError", job);
-            Assert.Equal(experiment.Injections[1].Id, sampleError.InjectionId);
+            Assert.Equal(injections[1], ((AcqInjectionEventArgs)module.WaitFor("SampleError", job)).InjectionId);
+            module.On("SampleAcquire", e => { });
+            controller.Resume();
+            module.WaitFor("SequenceComplete", job);
+            Assert.Single(module.Events.Items, e => e.EventName == "SampleError");
         }
 
         [Fact]

@@ -191,13 +191,14 @@ namespace ThermoFisher.Foundation.Acquisition
         }
 
         /// <summary>
-        /// Stops the run: the sample in progress ends as aborted, with its events raised before this returns, and the
-        /// queue stays paused.
+        /// Stops the run: the queue is paused as the sample in progress ends as aborted, and its events are raised
+        /// before this returns.
         /// </summary>
         public bool StopRun(string instrumentName)
         {
             AcquisitionSequence sequence;
             AcquisitionSample sample;
+            bool wasPaused;
             lock (_lock)
             {
                 sequence = _currentSequence;
@@ -208,6 +209,8 @@ namespace ThermoFisher.Foundation.Acquisition
                     _currentSample = null;
                 }
 
+                wasPaused = _paused;
+                _paused = true;
                 Monitor.PulseAll(_lock);
             }
 
@@ -218,7 +221,11 @@ namespace ThermoFisher.Foundation.Acquisition
                 RaiseRunEvent(RunEvent.SampleComplete, sequence.Id, sample.Id);
             }
 
-            SetPaused(true);
+            if (!wasPaused)
+            {
+                Raise(m => m.OnPaused(true));
+            }
+
             return true;
         }
 
