@@ -118,11 +118,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
 
             // A stopped queue starts no further injection until Resume; a user error reports the running injection only.
             var experiment = Experiment.With("m1", "m2", "m3");
-            var injections = experiment.Injections.Select(i => i.Id).ToArray();
             job = module.Submit(experiment);
             module.WaitForRunState(AcqusitionRunState.AllDevicesReady, job);
             Assert.True(controller.StopRun());
-            Assert.Equal(injections[0], ((AcqInjectionEventArgs)module.WaitFor("SampleAbort", job)).InjectionId);
+            Assert.Equal(experiment.Injections[0].Id, ((AcqInjectionEventArgs)module.WaitFor("SampleAbort", job)).InjectionId);
             Assert.True(controller.IsPaused());
             Thread.Sleep(500);
             Assert.DoesNotContain(module.Events.Items, e => e.EventName == "SampleAcquire" && e.JobId == job);
@@ -130,7 +129,8 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
 
             module.On("SampleAcquire", e => controller.RaiseUserError());
             controller.Resume();
-            Assert.Equal(injections[1], ((AcqInjectionEventArgs)module.WaitFor("SampleError", job)).InjectionId);
+            var sampleError = (AcqInjectionEventArgs)module.WaitFor("SampleError", job);
+            Assert.Equal(experiment.Injections[1].Id, sampleError.InjectionId);
             module.On("SampleAcquire", e => { });
             controller.Resume();
             module.WaitFor("SequenceComplete", job);
