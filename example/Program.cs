@@ -108,7 +108,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Example
             {
                 experiment = JsonConvert.DeserializeObject<Experiment>(File.ReadAllText(args[0])) ?? throw new InvalidDataException("the file is empty");
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException || ex is InvalidDataException)
             {
                 Console.Error.WriteLine($"Cannot read the experiment {args[0]}: {ex.Message}");
                 return 1;

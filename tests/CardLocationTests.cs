@@ -13,6 +13,13 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
     {
         private static readonly GhInfoCapability TandemFailOver = new GhInfoCapability { RunMode = GhInfoCapability.GhRunMode.Tandem, FailOverMode = GhInfoCapability.GhFailOverMode.Enabled };
 
+        /// <summary>
+        /// A card position that is not one of the module's capability types.
+        /// </summary>
+        public class ForeignCard : GhInjectionData
+        {
+        }
+
         private static string[] Texts(string capabilityJson) => Enumerable.Repeat(string.Empty, 19).Append(capabilityJson).ToArray();
 
         private static string OnCard(string position) => new SampleExtensionInfo { CapabilityData = { new GhInjectionData { GhCardPosition = position } } }.Serialize();
@@ -27,7 +34,8 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             File.WriteAllText(sequenceFile, JsonConvert.SerializeObject(new
             {
                 UserLabel = Texts(label),
-                Samples = new[] { new { UserText = Texts(OnCard("Right")) }, new { UserText = Texts(OnCard("Left")) }, new { UserText = Texts(string.Empty) } },
+                Samples = new[] { new { UserText = Texts(OnCard("Right")) }, new { UserText = Texts(OnCard("Left")) }, new { UserText = Texts(string.Empty) },
+                    new { UserText = Texts(new SampleExtensionInfo { CapabilityData = { new ForeignCard { GhCardPosition = "Left" } } }.Serialize()) } },
             }));
 
             GHCardLocationForMethodValidationResponse Ask(string file, int row)
@@ -44,6 +52,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             response = Ask(sequenceFile, 2);
             Assert.Equal("FailToFetchCardPosition", response.ErrorID);
             Assert.Equal($"Fail to fetch the nanoCart position, sequence file: {sequenceFile}", response.Error);
+            Assert.Equal("FailToFetchCardPosition", Ask(sequenceFile, 3).ErrorID);
 
             var missing = sequenceFile + ".missing";
             response = Ask(missing, 1);

@@ -43,15 +43,23 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
                 Assert.True(connected.IsSet);
             }
 
+            IAcquisitionManager disposed;
+            using (var module = ModuleContainer.Build())
+            {
+                disposed = module.Resolve<IAcquisitionManager>();
+            }
+
             using (var module = ModuleContainer.Build())
             {
                 var manager = module.Resolve<IAcquisitionManager>();
                 Assert.False(manager.IsConnected);
                 var connected = ConnectNotification(manager);
+                var disposedConnected = ConnectNotification(disposed);
 
                 ModuleContainer.StartService();
                 Assert.True(connected.Wait(TimeSpan.FromSeconds(20)));
                 Assert.True(manager.IsConnected);
+                Assert.False(disposedConnected.Wait(TimeSpan.FromSeconds(2)));
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using Newtonsoft.Json;
 using Thermo.Xcalibur.Common.Models;
 using Thermo.Xcalibur.Common.Models.Experiment;
 using Thermo.Xcalibur.Common.Models.Experiment.Capabilities;
@@ -22,6 +23,13 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             [Description("Deep red")]
             Red,
             Blue,
+        }
+
+        /// <summary>
+        /// A capability that is not one of the module's capability types.
+        /// </summary>
+        public class ForeignCapability : BaseCapabilityInfo
+        {
         }
 
         private static SampleExtensionInfo Capabilities(Sample sample) => sample.UserText[19].Deserialize<SampleExtensionInfo>();
@@ -59,6 +67,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             Assert.Equal(new[] { SampleType.Unknown, SampleType.Blank, SampleType.QuantitationControl, SampleType.User }, new[] { "ID", "MatrixBlank", "QC", "Other" }.Select(t => t.ConvertSampleType()).ToArray());
             Assert.Equal(new[] { SampleType.QuantitationControl, SampleType.Unknown, SampleType.User }, new[] { "QC", "ID", "MatrixBlank" }.Select(t => t.ToAcquisitionSampleType()).ToArray());
             Assert.Equal(BusinessSampleType.CalibrationBracketEnd, SampleType.CalibrationBracketEnd.ConvertSampleType());
+            Assert.Equal(BusinessSampleType.CalibrationBracket, SampleType.CalibrationBracket.ConvertSampleType());
             Assert.Equal(BusinessSampleType.Blank, SampleType.Blank.ConvertSampleType());
             Assert.Throws<ArgumentOutOfRangeException>(() => SampleType.InstrumentMethod.ConvertSampleType());
             Assert.Equal(
@@ -94,6 +103,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             Assert.Equal(SubmitExperimentType.Standard, CapabilitiesManager.GetSubmittedExperimentType(labelled));
             labelled.UserLabel[19] = "{\"Capabilities\":{\"7\":{}}}";
             Assert.Equal(SubmitExperimentType.Unknown, CapabilitiesManager.GetSubmittedExperimentType(labelled));
+            Assert.Throws<JsonSerializationException>(() => CapabilitiesManager.GetSubmittedExperimentType(Experiment.With().WithCapability(CapabilityTypes.Gateshead, new ForeignCapability())));
         }
 
         [Fact]

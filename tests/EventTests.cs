@@ -58,6 +58,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             experiment.Settings.StartupInstrumentMethod = "startup";
             experiment.Settings.ShutdownInstrumentMethod = "shutdown";
             module.On("SequenceStart", e => module.Controller.Resume());
+            module.Controller.EventStream.Subscribe(e => throw new InvalidOperationException("a failing subscriber"));
             var job = module.Submit(experiment);
             module.WaitFor("SequenceComplete", job);
 

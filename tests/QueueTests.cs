@@ -69,12 +69,12 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             var experiment = Experiment.With("m1", "m2", "m3");
             var (first, second, third) = (experiment.Injections[0], experiment.Injections[1], experiment.Injections[2]);
             module.On("SequenceStart", e => controller.Resume());
-            module.On("SampleComplete", e => controller.Pause());
+            module.On("SampleComplete", e => { if (((AcqInjectionEventArgs)e).InjectionId == second.Id) controller.Pause(); });
             var job = module.Submit(experiment);
-            module.WaitFor("SampleComplete", job);
+            module.Events.WaitFor<AcqInjectionEventArgs>(e => e.EventName == "SampleComplete" && e.InjectionId == second.Id);
 
             Assert.True(controller.InsertInjection(job, experiment, first.Id, out var error), error);
-            Assert.True(controller.InsertInjectionAtReferenceInjection(job, experiment, new List<(Guid, string)> { (second.Id, "raw2-again") }, third.Id, out error), error);
+            Assert.True(controller.InsertInjectionAtReferenceInjection(job, experiment, new List<(Guid, string)> { (second.Id, "raw2-again"), (third.Id, "raw3-again") }, third.Id, out error), error);
             var samples = controller.GetSequenceDetails(new Guid(job)).AcquisitionSamples;
             Assert.Equal(new[] { first.Id, first.Id, second.Id, second.Id, third.Id }, samples.Select(s => s.InjectionId));
             Assert.Equal(SampleRunStatus.Pending, samples[1].Status);
@@ -82,6 +82,8 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
 
             Assert.False(controller.InsertInjection(job, experiment, Guid.NewGuid(), out error));
             Assert.Contains("Not able to locate", error);
+            Assert.False(module.Resolve<IAcquisitionManager>().InsertSample(Guid.NewGuid(), job, experiment, first, 0, 1, out error));
+            Assert.Contains("Failed to insert", error);
 
             string refusal = null;
             module.On("SampleAcquire", e => controller.InsertInjection(job, experiment, first.Id, out refusal));
@@ -157,7 +159,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             Assert.True(controller.DeleteAllPendingInjections());
             Assert.Equal(new[] { injections[0], HiddenInjection.AcquisitionSampleId }, controller.GetSequenceDetails(sequenceId).AcquisitionSamples.Select(s => s.InjectionId));
 
-            Assert.False(controller.DeletePendingExperiment(pending));
+            Assert.True(controller.DeletePendingExperiment(pending));
             module.WaitFor("SequenceDeleted", pending);
             Assert.Equal(new[] { sequenceId }, controller.GetSequenceQueue().Result);
             var rows = module.Host.AuditRecords.Select(records => records.Select(r => r.Item1.Substring(r.Item1.IndexOf("row:"))).ToArray()).ToArray();
@@ -169,6 +171,17 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Tests
             Assert.Empty(controller.GetSequenceDetails(sequenceId).AcquisitionSamples);
             Assert.True(controller.RemoveSequence(sequenceId).Result);
             Assert.Empty(controller.GetSequenceQueue().Result);
+
+            // Deleting on the abort of the first injection keeps the aborted one.
+            module.On("SequenceStart", e => { });
+            module.On("SampleAbort", e => controller.DeleteAllPendingInjections());
+            controller.Resume();
+            var stopped = Experiment.With("m1", "m2");
+            job = module.Submit(stopped);
+            module.WaitForRunState(AcqusitionRunState.AllDevicesReady, job);
+            Assert.True(controller.StopRun());
+            module.WaitFor("SampleAbort", job);
+            Assert.Equal(new[] { stopped.Injections[0].Id }, controller.GetSequenceDetails(new Guid(job)).AcquisitionSamples.Select(s => s.InjectionId));
         }
 
         [Fact]

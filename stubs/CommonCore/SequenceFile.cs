@@ -75,6 +75,7 @@ namespace ThermoFisher.CommonCore.Data.Business
         QuantitationControl,
         CalibrationClear,
         CalibrationUpdate,
+        CalibrationBracket,
         CalibrationBracketStart,
         CalibrationBracketEnd,
         MethodInjection,

@@ -110,6 +110,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             catch(Exception ex)
             {
                 _logger?.LogError(ex,$"[{nameof(AcquisitionMonitorProvider)}.Connect]");
+                if (shouldThrowExceptionOnError)
+                {
+                    throw;
+                }
             }
 
             return isConnected;

@@ -28,7 +28,8 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// </summary>
         public static readonly JsonSerializerSettings TypeNameSettings = new JsonSerializerSettings
         {
-            TypeNameHandling = TypeNameHandling.Objects
+            TypeNameHandling = TypeNameHandling.Objects,
+            SerializationBinder = new CapabilityTypesBinder()
         };
 
         /// <summary>

@@ -418,6 +418,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 {
                     error = "[AcquisitionManager.InsertSample] Failed to insert injection";
                     _logger?.LogError(error);
+                    return false;
                 }
 
                 return true;
@@ -516,7 +517,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// <param name="seqId">The sequence id</param>
         public async Task<bool> RemoveSequence(Guid seqId)
         {
-            return await Task.Run(() => _acqService.RemoveSequence(string.Empty, seqId)).ConfigureAwait(false);
+            return await Task.Run(() => _acqService?.RemoveSequence(string.Empty, seqId) ?? false).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -633,7 +634,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             Task.Run(() =>
             {
                 var connected = false;
-                while (!connected)
+                while (!connected && !IsDisposed)
                 {
                     try
                     {
@@ -641,7 +642,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                             "[AcquisitionManager.MonitorAcquisitionServiceStartEvent] ***Start***");
                         using var sc = new ServiceController("ThermoFisher.Foundation.AcquisitionService");
                         sc.WaitForStatus(ServiceControllerStatus.Running);
-                        connected = ConnectToAcquisitionService(_wait2Minutes).Result;
+                        connected = !IsDisposed && ConnectToAcquisitionService(_wait2Minutes).Result;
                     }
                     catch (ArgumentException ex)
                     {
@@ -665,7 +666,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                             "[AcquisitionManager.MonitorAcquisitionServiceStartEvent] ***End***");
 
                         //If the connection did not work, we will retry in 10 secs.
-                        if (!connected)
+                        if (!connected && !IsDisposed)
                         {
                             _logger?.LogError("[AcquisitionManager.MonitorAcquisitionServiceStartEvent] Not able to connect to acquisition service, will retry it in 10 seconds");
                             Thread.Sleep(_wait10Seconds);
@@ -1090,6 +1091,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                             try
                             {
                                 bConnected = _acquisitionMonitorProvider.Connect(acqService, true);
+                                if (!bConnected)
+                                {
+                                    error.Append("The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.");
+                                }
                             }
                             catch (SystemException ex)
                             {
@@ -1570,7 +1575,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(RegTopLevelCurrentConfigDevicesKey);
+                using RegistryKey rk = Registry.LocalMachine.OpenSubKey(RegTopLevelCurrentConfigDevicesKey);
                 return rk?.SubKeyCount ?? 0;
             }
             catch (Exception ex)

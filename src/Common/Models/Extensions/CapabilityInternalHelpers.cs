@@ -22,7 +22,8 @@ namespace Thermo.Xcalibur.Common.Models.Extensions
         /// </summary>
         internal static readonly JsonSerializerSettings TypeNameSettings = new JsonSerializerSettings
         {
-            TypeNameHandling = TypeNameHandling.Objects
+            TypeNameHandling = TypeNameHandling.Objects,
+            SerializationBinder = new CapabilityTypesBinder()
         };
 
         /// <summary>

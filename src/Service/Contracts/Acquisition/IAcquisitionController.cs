@@ -64,7 +64,7 @@ namespace Thermo.Xcalibur.Service.Contracts.Acquisition
         /// Deletes a pending experiment from the queue.
         /// </summary>
         /// <param name="jobId">The job id.</param>
-        /// <returns><c>true</c> when the acquisition service is down; otherwise <c>false</c>.</returns>
+        /// <returns><c>true</c> when the acquisition service is down or the experiment is removed; otherwise <c>false</c>.</returns>
         bool DeletePendingExperiment(string jobId);
 
         /// <summary>

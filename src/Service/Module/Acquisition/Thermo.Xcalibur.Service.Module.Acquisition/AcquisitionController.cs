@@ -331,13 +331,14 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     return false;
                 }
 
+                var referenceStatus = sampleInfoModel.Status;
                 foreach (var injectionToInsert in injectionsToBeInserted)
                 {
                     var injectionId = injectionToInsert.Item1;
                     var originalWeekFileNameWithoutExtension = injectionToInsert.Item2;
 
                     // if 'referenceInjection' is Pending, it has been changed to Running status already because we inserted it inside an ADS group: just skip it
-                    if (injectionId == referenceInjectionId && sampleInfoModel.Status == SampleRunStatus.Pending)
+                    if (injectionId == referenceInjectionId && referenceStatus == SampleRunStatus.Pending)
                     {
                         continue;
                     }
@@ -394,7 +395,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 if (_submittedExperimentInfo.TryGetValue(_runningExperimentId, out var currentSequence))
                 {
                     // get the latest sample info
-                    RefreshExperimentInfo(_runningExperimentId);
+                    currentSequence = RefreshExperimentInfo(_runningExperimentId) ?? currentSequence;
 
                     var samples = currentSequence.AcquisitionSamples;
                     if (samples != null && samples.Count > 0)
@@ -451,6 +452,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 return true;
             }
 
+            var isDeleted = false;
             var experimentId = GetExperimentIdByJobId(jobId);
             _logger?.LogInformation($"[AcquisitionController.DeletePendingExperiment] [{Thread.CurrentThread.ManagedThreadId}] experiment id {experimentId}, job id {jobId} ENTER");
 
@@ -481,12 +483,12 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 }
 
                 _logger?.LogInformation($"[AcquisitionController.Delete Pending experiment] [{Thread.CurrentThread.ManagedThreadId}] call Delete Experiment, experiment id {experimentId}");
-                _acquisitionManager.RemoveSequence(experimentId);
+                isDeleted = _acquisitionManager.RemoveSequence(experimentId).Result;
             }
 
             _logger?.LogInformation($"[AcquisitionController.Delete Pending experiment] [{Thread.CurrentThread.ManagedThreadId}] experiment id {experimentId}, job id {jobId} EXIT");
 
-            return false;
+            return isDeleted;
         }
 
         /// <inheritdoc />
@@ -971,7 +973,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             if (experimentId != Guid.Empty)
             {
                 RefreshExperimentInfo(experimentId);
-                var currentSequence = _submittedExperimentInfo[experimentId];
+                _submittedExperimentInfo.TryGetValue(experimentId, out var currentSequence);
                 var isAcquireXSubmission = currentSequence?.OtherSequenceData.IsAcquireXSubmission ?? false;
                 var samples = currentSequence?.AcquisitionSamples;
                 if (samples != null && samples.Count > 0)
@@ -1178,7 +1180,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 var threadId = Thread.CurrentThread.ManagedThreadId;
                 logger?.LogInformation($"[AcquisitionController.RaiseEvent] [{threadId}] [{DateTime.Now.ToString("hh:mm:ss.fff", CultureInfo.InvariantCulture)}] raise event name: {name} Job ID: {jobId}, Injection ID: {acqEvent.InjectionId}");
 
-                var cts = new CancellationTokenSource(timeout);
+                using var cts = new CancellationTokenSource(timeout);
                 try
                 {
                     Thread.Sleep(delayMs);
@@ -1189,12 +1191,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 catch (OperationCanceledException ex)
                 {
                     logger?.LogError(ex, $"[AcquisitionController.RaiseEvent] [{threadId}] [{DateTime.Now.ToString("hh:mm:ss.fff", CultureInfo.InvariantCulture)}]  event: {name} Job ID: {jobId}, was canceled while running (TIMEOUT)");
-                    subject.OnError(ex);
                 }
                 catch (Exception ex)
                 {
                     logger?.LogError(ex, $"[AcquisitionController.RaiseEvent] [{threadId}] [{DateTime.Now.ToString("hh:mm:ss.fff", CultureInfo.InvariantCulture)}]  Exception");
-                    subject.OnError(ex);
                 }
 
                 return ret;

@@ -237,6 +237,8 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     return ThermoFisher.CommonCore.Data.Business.SampleType.CalibrationClear;
                 case SampleType.CalibrationUpdate:
                     return ThermoFisher.CommonCore.Data.Business.SampleType.CalibrationUpdate;
+                case SampleType.CalibrationBracket:
+                    return ThermoFisher.CommonCore.Data.Business.SampleType.CalibrationBracket;
                 case SampleType.Blank:
                     return ThermoFisher.CommonCore.Data.Business.SampleType.Blank;
                 case SampleType.CalibrationBracketStart:

@@ -110,7 +110,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
 
         public Task<SampleInformationModel> GetSampleInformation(Guid sequenceId, Guid sampleId)
         {
-            return null;
+            return Task.FromResult<SampleInformationModel>(null);
         }
 
         public bool ResumeExperimentAcqService()
