@@ -23,6 +23,9 @@ namespace Thermo.Xcalibur.Common.Models.Extensions
             return IsCapabilityType(type) ? type : throw new JsonSerializationException($"The type {typeName}, {assemblyName} is not a capability type.");
         }
 
+        /// <summary>
+        /// Tells whether a type is a capability type, or a generic collection of capability types.
+        /// </summary>
         private static bool IsCapabilityType(Type type) => type.IsGenericType
             ? type.Assembly == typeof(object).Assembly && type.Namespace == "System.Collections.Generic" && type.GetGenericArguments().All(IsCapabilityType)
             : type.Assembly == typeof(BaseCapabilityInfo).Assembly && (type.Namespace + ".").StartsWith(CapabilityNamespace, StringComparison.Ordinal);
