@@ -335,7 +335,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 foreach (var injectionToInsert in injectionsToBeInserted)
                 {
                     var injectionId = injectionToInsert.Item1;
-                    var originalWeekFileNameWithoutExtension = injectionToInsert.Item2;
+                    var originalRawFileNameWithoutExtension = injectionToInsert.Item2;
 
                     // if 'referenceInjection' is Pending, it has been changed to Running status already because we inserted it inside an ADS group: just skip it
                     if (injectionId == referenceInjectionId && referenceStatus == SampleRunStatus.Pending)
@@ -352,8 +352,8 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
 
                     _logger?.LogInformation(error = $"[AcquisitionController.InsertInjection] [{Thread.CurrentThread.ManagedThreadId}] reinject index # {activeIndex}, injection id {injectionId}");
 
-                    injection.RawFileNameWithoutExtension = originalWeekFileNameWithoutExtension;
-                    injection.RawFileNameWithExtension = originalWeekFileNameWithoutExtension + ".raw";
+                    injection.RawFileNameWithoutExtension = originalRawFileNameWithoutExtension;
+                    injection.RawFileNameWithExtension = originalRawFileNameWithoutExtension + ".raw";
                     sampleInfoModel = experimentInfo.AcquisitionSamples.LastOrDefault(s => s.InjectionId == injectionId);
                     if (sampleInfoModel == null)
                     {
@@ -631,8 +631,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             try
             {
                 _userErrorGenerating = true;
-                var ret = StopRun();
-                return ret;
+                return StopRun();
             }
             finally
             {
@@ -811,11 +810,11 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                             if (nextSampleIndex < sampleNum)
                             {
                                 response.ErrorID = _cardLocMethodValidationHelper.
-                                    GetPrepareForRunCardLocation(nextSampleIndex, out var nc);
+                                    GetPrepareForRunCardLocation(nextSampleIndex, out var nextCardLocation);
 
                                 if (string.IsNullOrWhiteSpace(response.ErrorID))
                                 {
-                                    response.NextSampleCardLocation = nc;
+                                    response.NextSampleCardLocation = nextCardLocation;
                                 }
                             }
 
@@ -1043,8 +1042,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// <inheritdoc />
         public DeviceDetailStatus[] GetAllDevicesStatus(string instrumentName)
         {
-            var devicesTask = _acquisitionManager.GetAllDevicesStatus(instrumentName);
-            return devicesTask;
+            return _acquisitionManager.GetAllDevicesStatus(instrumentName);
         }
 
         /// <inheritdoc />
@@ -1348,7 +1346,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 var latestExperimentInfo = _acquisitionManager?.GetSequenceInfo(sequenceId, string.Empty);
                 experimentInfoList.Add(new ValueTuple<Guid, AcquisitionSequenceInfo>(sequenceId, latestExperimentInfo));
                 // Skip null items and already existing experiment
-                if (sequenceId == Guid.Empty || _submittedExperimentInfo.TryGetValue(sequenceId, out var info))
+                if (sequenceId == Guid.Empty || _submittedExperimentInfo.TryGetValue(sequenceId, out _))
                 {
                     continue;
                 }
@@ -1362,10 +1360,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 _submittedExperimentInfo[sequenceId] = latestExperimentInfo;
             }
 
-            OnExperimentListChangedAsync(experimentInfoList);
+            OnExperimentListChanged(experimentInfoList);
         }
 
-        private void OnExperimentListChangedAsync(IList<(Guid, AcquisitionSequenceInfo)> experimentInfoList)
+        private void OnExperimentListChanged(IList<(Guid, AcquisitionSequenceInfo)> experimentInfoList)
         {
             var deletedPendingExperimentOccurred = false;
             var jobId = string.Empty;
@@ -1553,7 +1551,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 _runningExperimentId = experimentId; // running experiment.
                 Interlocked.Exchange(ref _isExperimentFirstStart, ExperimentIsFirstStarting);
                 Interlocked.Exchange(ref _readyToStartRun, NotReadyToStart);
-                var res = RaiseEvent(_subject,
+                _ = RaiseEvent(_subject,
                     new AcqInjectionEventArgs(experimentId, Guid.Empty, experimentId.ToString(), "SequenceStart", null),
                     _logger,
                     RaiseEventTimeout, RaiseEventDelayMs);
