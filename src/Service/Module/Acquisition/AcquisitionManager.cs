@@ -48,8 +48,8 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         private readonly TimeSpan _wait10Seconds;
         private readonly TimeSpan _wait2Minutes;
 
-        private Policy<string[]> _getInstrumentNameRetryPolly;
-        private Policy<DeviceStatusInfo[]> _getAllDevicesStatusInformationRetryPolly;
+        private Policy<string[]> _getInstrumentNameRetryPolicy;
+        private Policy<DeviceStatusInfo[]> _getAllDevicesStatusInformationRetryPolicy;
 
         private IAcquisition _acqService;
         private string _computerName;
@@ -212,14 +212,13 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// </summary>
         public async Task<bool> StartRun()
         {
-            bool ret = IsConnected && await Task.Run(() =>
+            return IsConnected && await Task.Run(() =>
            {
                var managedThreadId = Thread.CurrentThread.ManagedThreadId;
                bool ret = _acqService.StartRun(string.Empty); //Instrument Default
                _logger?.LogInformation($"[AcquisitionManager.StartRun] [{managedThreadId}] {(ret ? "return true" : "return false")} ");
                return ret;
            }).ConfigureAwait(false);
-            return ret;
         }
 
         /// <summary>
@@ -374,21 +373,20 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             try
             {
                 var settings = experiment.Settings as AcquisitionSettings;
-                var inj = injection;
-                inj.AcqSampleId = Guid.NewGuid();
+                injection.AcqSampleId = Guid.NewGuid();
                 AcquisitionSample acqInjection;
-                switch (inj.SampleId)
+                switch (injection.SampleId)
                 {
                     case "Startup Method":
                         acqInjection = new AcquisitionSample(settings.StartupInstrumentMethod)
                         {
-                            Id = inj.AcqSampleId,
+                            Id = injection.AcqSampleId,
                             IsStartUpMethod = true,
                             Comment = "Startup Method",
                         };
                         acqInjection.SetSampleExtensionInfo(new ReInjectData
                         {
-                            Id = inj.Id,
+                            Id = injection.Id,
                             DisplayRowNumber = displayRowNum,
                             DisplayLabel = InjectionDisplayLabel.Hide,
                         });
@@ -397,20 +395,20 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     case "Shutdown Method":
                         acqInjection = new AcquisitionSample(settings.ShutdownInstrumentMethod)
                         {
-                            Id = inj.AcqSampleId,
+                            Id = injection.AcqSampleId,
                             IsShutDownMethod = true,
                             Comment = "Shutdown Method",
                         };
                         acqInjection.SetSampleExtensionInfo(new ReInjectData
                         {
-                            Id = inj.Id,
+                            Id = injection.Id,
                             DisplayRowNumber = displayRowNum,
                             DisplayLabel = InjectionDisplayLabel.Hide,
                         });
                         break;
 
                     default:
-                        acqInjection = new AcquisitionSample(inj.ConvertSample(displayRowNum, isReinjected: true, isHiddenInjection: false));
+                        acqInjection = new AcquisitionSample(injection.ConvertSample(displayRowNum, isReinjected: true, isHiddenInjection: false));
                         break;
                 }
 
@@ -488,10 +486,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     {
                         if (IsConnected)
                         {
-                            var _description = sampleId == HiddenInjection.AcquisitionSampleId
+                            var description = sampleId == HiddenInjection.AcquisitionSampleId
                                 ? "Dummy Injection"
                                 : "Regular Injection";
-                            _logger?.LogInformation($"[AcquisitionManager.DeleteSample] deleted an injection - sequence ID {seqId}, sample ID {sampleId}, {_description}");
+                            _logger?.LogInformation($"[AcquisitionManager.DeleteSample] deleted an injection - sequence ID {seqId}, sample ID {sampleId}, {description}");
 
                             if (_acqService.RemoveSample(string.Empty, seqId, sampleId))
                             {
@@ -773,11 +771,11 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             SystemInfo ret = new();
 
             string[] names = GetInstrumentName(_acqService);
-            List<InstrumentModelInfo> intrumentInfo = new();
+            List<InstrumentModelInfo> instrumentInfo = new();
             foreach (string name in names)
             {
                 var devices = GetAllDevicesStatus(name);
-                intrumentInfo.Add(new InstrumentModelInfo()
+                instrumentInfo.Add(new InstrumentModelInfo()
                 {
                     Name = name,
                     Description = string.Empty,
@@ -785,7 +783,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 });
             }
 
-            ret.Initialize(_acqService?.ServerName ?? string.Empty, DefaultInstrumentName, intrumentInfo);
+            ret.Initialize(_acqService?.ServerName ?? string.Empty, DefaultInstrumentName, instrumentInfo);
             return ret;
         }
 
@@ -1143,20 +1141,19 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
 
         private string[] GetInstrumentName(IAcquisition acquisitionService)
         {
-            var resultString = acquisitionService == null
+            return acquisitionService == null
                 ? new string[0]
-                : _getInstrumentNameRetryPolly.Execute(acquisitionService.GetInstrumentNames) ?? new string[0];
-            return resultString;
+                : _getInstrumentNameRetryPolicy.Execute(acquisitionService.GetInstrumentNames) ?? new string[0];
         }
 
         private void InitializeRetryPolicies()
         {
-            int retryCount = 120;
+            int maxRetryCount = 120;
             TimeSpan halfSecondWaitTime = TimeSpan.FromMilliseconds(500);
-            _getInstrumentNameRetryPolly = Policy
+            _getInstrumentNameRetryPolicy = Policy
                 .Handle<Exception>()
                 .OrResult<string[]>(names => names is object && names.Length < 1)
-                .WaitAndRetry(retryCount, waitTime => halfSecondWaitTime,
+                .WaitAndRetry(maxRetryCount, waitTime => halfSecondWaitTime,
                     (result, timeSpan, retryCount, context) =>
                     {
                         if (retryCount % 4 == 1)
@@ -1166,10 +1163,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                         }
                     });
 
-            _getAllDevicesStatusInformationRetryPolly = Policy
+            _getAllDevicesStatusInformationRetryPolicy = Policy
                 .Handle<Exception>()
                 .OrResult<DeviceStatusInfo[]>(devices => devices is object && devices.Length < 1)
-                .WaitAndRetry(retryCount, waitTime => halfSecondWaitTime,
+                .WaitAndRetry(maxRetryCount, waitTime => halfSecondWaitTime,
                     (result, timeSpan, retryCount, context) =>
                     {
                         if (retryCount % 4 == 1)
@@ -1300,7 +1297,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// <param name="error">The error message, if any.</param>
         private bool SubmitStandardSequence(string jobId, IExperiment experiment, out string error)
         {
-            var t = ConnectToAcquisitionService(_wait2Minutes);
+            var connectTask = ConnectToAcquisitionService(_wait2Minutes);
 
             error = string.Empty;
 
@@ -1403,7 +1400,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 SequencePrivateMetadataJson = otherSubmitSequenceData.Serialize()
             };
 
-            if (!t.Result)
+            if (!connectTask.Result)
             {
                 error = "The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.";
                 _logger?.LogError("[AcquisitionManager.SubmitSequence] Error acquisition service is not running");
@@ -1429,7 +1426,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// <param name="error">The error message, if any.</param>
         private bool SubmitAcquireXSequence(string jobId, IExperiment experiment, out string error)
         {
-            var t = ConnectToAcquisitionService(_wait2Minutes);
+            var connectTask = ConnectToAcquisitionService(_wait2Minutes);
 
             error = string.Empty;
             var settings = experiment.Settings as AcquisitionSettings;
@@ -1454,14 +1451,14 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 FinalDestinationFolder = string.Empty,
             };
 
-            var startuptMethodExists = !string.IsNullOrWhiteSpace(experiment.Settings.StartupInstrumentMethod);
-            var shutDowntMethodExists = !string.IsNullOrWhiteSpace(experiment.Settings.ShutdownInstrumentMethod);
+            var startupMethodExists = !string.IsNullOrWhiteSpace(experiment.Settings.StartupInstrumentMethod);
+            var shutdownMethodExists = !string.IsNullOrWhiteSpace(experiment.Settings.ShutdownInstrumentMethod);
 
             AcquisitionSampleCollection acqSampleCollection = new AcquisitionSampleCollection();
             IList<Injection> injections = experiment.Injections;
             var rowNumber = settings.StartRowNumber;
 
-            if (startuptMethodExists)
+            if (startupMethodExists)
             {
                 var acqInjection =
                     new AcquisitionSample(settings.StartupInstrumentMethod)
@@ -1472,7 +1469,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                         Path = experiment.ExperimentPath,
                         UserText =
                         {
-                            [19] = Thermo.Xcalibur.Common.Models.Extensions.CapabilityInternalHelpers.GetNewSampleExtensionInfoJson(new ReInjectData()),
+                            [CapabilityDataIndex] = Thermo.Xcalibur.Common.Models.Extensions.CapabilityInternalHelpers.GetNewSampleExtensionInfoJson(new ReInjectData()),
                         },
                     };
 
@@ -1486,7 +1483,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 lastInjection = injection;
             }
 
-            if (shutDowntMethodExists)
+            if (shutdownMethodExists)
             {
                 var acqInjection = new AcquisitionSample(settings.ShutdownInstrumentMethod)
                 {
@@ -1496,7 +1493,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     Path = experiment.ExperimentPath,
                     UserText =
                     {
-                        [19] = Thermo.Xcalibur.Common.Models.Extensions.CapabilityInternalHelpers.GetNewSampleExtensionInfoJson(new ReInjectData()),
+                        [CapabilityDataIndex] = Thermo.Xcalibur.Common.Models.Extensions.CapabilityInternalHelpers.GetNewSampleExtensionInfoJson(new ReInjectData()),
                     },
                 };
 
@@ -1521,7 +1518,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 Programs = false,
                 QuantitativeSummary = false,
             };
-            if (lastInjection is null && (startuptMethodExists || shutDowntMethodExists))
+            if (lastInjection is null && (startupMethodExists || shutdownMethodExists))
             {
                 acqParams.ShouldStartWhenReady = true;
                 privateMetaData.IsAcquireXSubmission = false;
@@ -1542,7 +1539,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 SequencePrivateMetadataJson = privateMetaData.Serialize()
             };
 
-            if (!t.Result)
+            if (!connectTask.Result)
             {
                 error = "The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.";
                 _logger?.LogError("[AcquisitionManager.SubmitSequence] Error acquisition service is not running");
@@ -1568,7 +1565,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         /// <returns>Returns all available device statuses from the acquisition service.</returns>
         private DeviceStatusInfo[] GetAllDevicesStatusInformation(string instrumentName)
       => _lastDeviceStatusInfo = (IsConnected && _numOfConfiguredDevices > 0)
-            ? _getAllDevicesStatusInformationRetryPolly.Execute(() => _acqService.GetDeviceStatus(instrumentName))
+            ? _getAllDevicesStatusInformationRetryPolicy.Execute(() => _acqService.GetDeviceStatus(instrumentName))
             : new DeviceStatusInfo[0];
 
         private int GetCurrentConfigDevices()
