@@ -34,6 +34,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
     using Xcalibur.Service.Contracts.Acquisition;
     using Xcalibur.Service.Contracts.Auditing;
     using Xcalibur.Service.Module.Acquisition.AcquisitionEventArgs;
+    using Xcalibur.Service.Module.Acquisition.Constants;
     using Xcalibur.Service.Module.Acquisition.Interfaces;
     using Xcalibur.Service.Module.ViExtension.Clients;
     using Xcalibur.Service.Utilities;
@@ -714,13 +715,13 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 }
                 else
                 {
-                    response.ErrorID = "SequenceFileNotFound";
+                    response.ErrorID = ErrorStrings.SequenceFileNotFound;
                     _logger?.LogError($"CardLocationForMethodValidationRequestHandler: sequence file not found {fullSampleFilePath}");
                 }
             }
             catch (Exception ex)
             {
-                response.ErrorID = "FailToFetchCardPosition";
+                response.ErrorID = ErrorStrings.FailToFetchCardPosition;
                 _logger?.LogError($"CardLocationForMethodValidationRequestHandler: sequence file: {fullSampleFilePath}, row ID: {rowId}, {ex.ToMessageAndCompleteStacktrace()}");
             }
             finally
@@ -824,7 +825,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 }
                 catch (Exception ex)
                 {
-                    response.ErrorID = "FailToFetchCardPosition";
+                    response.ErrorID = ErrorStrings.FailToFetchCardPosition;
                     _logger?.LogError($"CurrentCardRequestHandler: sequence file: {sampleFilePath}, active sample ID: {ActiveSampleId}, {ex.ToMessageAndCompleteStacktrace()}");
                 }
                 finally

@@ -22,6 +22,7 @@ using Thermo.Xcalibur.Common.Models.Experiment;
 using Thermo.Xcalibur.Common.Models.Experiment.Capabilities.Data;
 using Thermo.Xcalibur.Common.Models.Extensions;
 using Thermo.Xcalibur.Common.Models.SequenceData.Models;
+using Thermo.Xcalibur.Service.Module.Acquisition.Constants;
 using Thermo.Xcalibur.Service.Module.Acquisition.Interfaces;
 using Thermo.Xcalibur.Service.Utilities;
 using ThermoFisher.Foundation.Acquisition;
@@ -365,7 +366,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
             error = string.Empty;
             if (!task.Result)
             {
-                error = "The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.";
+                error = ErrorStrings.AcqServiceNotAvailable;
                 _logger?.LogError("[AcquisitionManager.InsertSample] Error acquisition service is not running");
                 return false;
             }
@@ -638,7 +639,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                     {
                         _logger?.LogInformation(
                             "[AcquisitionManager.MonitorAcquisitionServiceStartEvent] ***Start***");
-                        using var sc = new ServiceController("ThermoFisher.Foundation.AcquisitionService");
+                        using var sc = new ServiceController(AcquisitionServiceStrings.AcqusitionServiceName);
                         sc.WaitForStatus(ServiceControllerStatus.Running);
                         connected = !IsDisposed && ConnectToAcquisitionService(_wait2Minutes).Result;
                     }
@@ -1063,7 +1064,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                 if (acqService is null)
                 {
                     _logger?.LogError("[AcquisitionManager.EstablishAcquisitionServiceConnection] AcquisitionService.GetServer returned NULL but did not cause an Exception");
-                    error.Append("The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.");
+                    error.Append(ErrorStrings.AcqServiceNotAvailable);
                 }
                 else
                 {
@@ -1073,7 +1074,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                         _namedInstrumentConfigurations = GetInstrumentName(acqService);
                         if (null == _namedInstrumentConfigurations)
                         {
-                            error.Append("The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.");                        
+                            error.Append(ErrorStrings.AcqServiceNotAvailable);                        
                         }
                         else if (_namedInstrumentConfigurations.Length == 0)
                         {
@@ -1091,32 +1092,32 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
                                 bConnected = _acquisitionMonitorProvider.Connect(acqService, true);
                                 if (!bConnected)
                                 {
-                                    error.Append("The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.");
+                                    error.Append(ErrorStrings.AcqServiceNotAvailable);
                                 }
                             }
                             catch (SystemException ex)
                             {
                                 _logger?.LogError(ex, "[AcquisitionManager.EstablishAcquisitionServiceConnection] _acquisitionMonitorProvider.Connect() - Exception thrown");
-                                error.Append("The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.");
+                                error.Append(ErrorStrings.AcqServiceNotAvailable);
                             }                        
                         }
                     }
                     catch (SocketException ex)
                     {
                         _logger?.LogError(ex, "[AcquisitionManager.EstablishAcquisitionServiceConnection] acquisitionService.GetInstrumentNames() - Exception thrown");
-                        error.Append("The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.");
+                        error.Append(ErrorStrings.AcqServiceNotAvailable);
                     }
                 }
             }
             catch (SystemException ex)
             {
                 _logger?.LogError(ex, "[AcquisitionManager.ConnectToAcquisitionService] acquisitionService.GetServer() - Exception thrown");
-                error.Append("The Acquisition service is not running. Close the Xcalibur data system, start the acquisition service, and restart the data system.");
+                error.Append(ErrorStrings.AcqServiceNotAvailableRetry);
             }
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "[AcquisitionManager.ConnectToAcquisitionService] acquisitionService.GetServer() - Exception thrown");
-                error.Append("The Acquisition service is not running. Close the Xcalibur data system, start the acquisition service, and restart the data system.");
+                error.Append(ErrorStrings.AcqServiceNotAvailableRetry);
             }
 
             if (error.Length > 0)
@@ -1222,7 +1223,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
         {
             try
             {
-                using var sc = new ServiceController("ThermoFisher.Foundation.AcquisitionService");
+                using var sc = new ServiceController(AcquisitionServiceStrings.AcqusitionServiceName);
                 if (sc.Status == ServiceControllerStatus.StartPending)
                 {
                     for (int i = 0; i < 8; i++)
@@ -1402,7 +1403,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
 
             if (!connectTask.Result)
             {
-                error = "The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.";
+                error = ErrorStrings.AcqServiceNotAvailable;
                 _logger?.LogError("[AcquisitionManager.SubmitSequence] Error acquisition service is not running");
                 return false;
             }
@@ -1541,7 +1542,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition
 
             if (!connectTask.Result)
             {
-                error = "The Acquisition Service is not running. Restart your computer, or contact the system administrator for assistance.";
+                error = ErrorStrings.AcqServiceNotAvailable;
                 _logger?.LogError("[AcquisitionManager.SubmitSequence] Error acquisition service is not running");
                 return false;
             }
