@@ -30,7 +30,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
         private BlockingCollection<Tuple<string, IExperiment>> _jobCache = new BlockingCollection<Tuple<string, IExperiment>>();
         private Subject<AcqEventArgs> _subject = new Subject<AcqEventArgs>();
         private System.Timers.Timer _timer;
-        private AutoResetEvent _ae = new AutoResetEvent(false);
+        private AutoResetEvent _resumeSignal = new AutoResetEvent(false);
         private bool _processing;
         private ILogger _logger;
         private object _lock = new object();
@@ -84,7 +84,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
                     _subject.OnNext(new AcqEventArgs(jobId, "SampleComplete", EventArgs.Empty));
                     _logger?.LogInformation($"*SimErrorAcquisitionController: Event - SampleComplete, Id - {jobId}");
                     Thread.Sleep(1000);
-                    _ae.WaitOne(30000);
+                    _resumeSignal.WaitOne(30000);
                 }
 
                 _subject.OnNext(new AcqEventArgs(jobId, "SequenceComplete", EventArgs.Empty));
@@ -125,10 +125,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
             return true;
         }
 
-        public bool Resume(bool isExperimentEndResume = false)
+        public bool Resume(bool isExperimentEnding = false)
         {
             _logger?.LogInformation("*SimErrorAcquisitionController: Resume called");
-            _ae.Set();
+            _resumeSignal.Set();
             return true;
         }
 

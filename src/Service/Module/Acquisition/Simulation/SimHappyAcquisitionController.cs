@@ -27,7 +27,7 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
         private BlockingCollection<Tuple<string, IExperiment>> _jobCache = new BlockingCollection<Tuple<string, IExperiment>>();
         private Subject<AcqEventArgs> _subject = new Subject<AcqEventArgs>();
         private bool _processing;
-        private AutoResetEvent _ae = new AutoResetEvent(false);
+        private AutoResetEvent _resumeSignal = new AutoResetEvent(false);
         private object _lock = new object();
         private readonly ILogger _logger;
         public event Func<string, bool> DeleteExperiment;
@@ -101,10 +101,10 @@ namespace Thermo.Xcalibur.Service.Module.Acquisition.Simulation
             return true;
         }
 
-        public bool Resume(bool isExperimentEndResume = false)
+        public bool Resume(bool isExperimentEnding = false)
         {
             _logger?.LogInformation("*SimHappyAcquisitionController: Resume called");
-            _ae.Set();
+            _resumeSignal.Set();
             return true;
         }
 
